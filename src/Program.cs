@@ -116,9 +116,7 @@ namespace IISTool
 						string str = "";
 						foreach (byte b in binding.CertificateHash)
 						{
-							// Bytes are printed as decimal with no separator, so this text is for
-							// display only and cannot be parsed back.
-							str += b.ToString();
+							str += b.ToString("X2");
 						}
 						headingInfo.WriteMessage(String.Format("certhash: {0}", str));
 					}

@@ -62,7 +62,8 @@ namespace IISTool.Tests
 		{
 			Run("--site", "Demo", "--port", "443", "--host", "demo.local", "--hash", Hash);
 
-			Run("--site", "Demo", "--port", "443", "--host", "demo.local", "--hash", OtherHash);
+			string output = Run("--site", "Demo", "--port", "443", "--host", "demo.local", "--hash", OtherHash);
+			Assert.Contains("certhash: " + Hash, output);
 			Binding binding = Assert.Single(new ServerManager().Sites.Single().Bindings);
 			Assert.Equal(Convert.FromHexString(OtherHash), binding.CertificateHash);
 
