@@ -12,15 +12,17 @@ namespace IISTool.Tests
 		const string Hash = "0123456789ABCDEF0123456789ABCDEF01234567";
 		const string OtherHash = "89ABCDEF0123456789ABCDEF0123456789ABCDEF";
 		readonly string previousDirectory = Environment.CurrentDirectory;
+		readonly string directory = Directory.CreateTempSubdirectory().FullName;
 
 		public ProgramTests()
 		{
-			Environment.CurrentDirectory = Directory.CreateTempSubdirectory().FullName;
+			Environment.CurrentDirectory = directory;
 		}
 
 		public void Dispose()
 		{
 			Environment.CurrentDirectory = previousDirectory;
+			Directory.Delete(directory, true);
 		}
 
 		static string Run(params string[] args)
