@@ -63,7 +63,7 @@ namespace IISTool
 				certhash[i / 2] = Convert.ToByte(hash.Substring(i, 2), 16);
 			}
 
-			ServerManager serverManager = new ServerManager();
+			using ServerManager serverManager = new ServerManager();
 
 			Site siteObj = null;
 			foreach (Site s in serverManager.Sites)
@@ -148,6 +148,7 @@ namespace IISTool
 				catch (System.SystemException e)
 				{
 					Console.WriteLine("Fail to config the site.\n\n{0}", e);
+					Environment.ExitCode = 1;
 					return;
 				}
 				Console.WriteLine("Success to config the site {0}", site);

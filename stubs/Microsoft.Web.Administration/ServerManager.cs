@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-	public class ServerManager
+	public class ServerManager : IDisposable
 	{
 		const string ConfigFile = "applicationHost.config";
 
@@ -61,6 +61,11 @@ namespace Microsoft.Web.Administration
 								new XAttribute("certificateHash", Convert.ToHexString(binding.CertificateHash)),
 								new XAttribute("certificateStoreName", binding.CertificateStoreName)))))))
 				.Save(ConfigFile);
+		}
+
+		// The stand-in holds no handle between calls, so there is nothing to release.
+		public void Dispose()
+		{
 		}
 	}
 
