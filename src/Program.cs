@@ -81,7 +81,7 @@ namespace IISTool
 			headingInfo.WriteMessage(string.Format("Begin to config site: {0}, information: {1}\n", site, bindinginfo));
 			if (siteObj == null)
 			{
-				headingInfo.WriteMessage(string.Format("Unable to found the specify site, will create it."));
+				headingInfo.WriteMessage("Unable to found the specify site, will create it.");
 				if (path == null) { path = "C:\\inetpub\\wwwroot"; }
 				ApplicationPool pool = null;
 				foreach (ApplicationPool it in serverManager.ApplicationPools)
@@ -103,7 +103,7 @@ namespace IISTool
 				var s = serverManager.Sites.Add(site, bindinginfo, path, certhash);
 				s.ServerAutoStart = true;
 				serverManager.CommitChanges();
-				headingInfo.WriteMessage($"Success to create a new IIS-Https site.");
+				headingInfo.WriteMessage("Success to create a new IIS-Https site.");
 			}
 			else
 			{
